@@ -1,0 +1,29 @@
+/*
+ * Represents an error reported by the server, with a code that is also the exception message, the
+ * HTTP status and an optional reason.
+ */
+using System;
+using System.Net.Http;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Text.Json;
+using CybeRio.Core;
+
+namespace CybeRio.Net
+{
+    /// <summary>Sunucudan dönen anlamlı hata (HTTP durum koduyla birlikte).</summary>
+    public sealed class ApiException : Exception
+    {
+        public string Code { get; }
+        public string Reason { get; }
+        public int Status { get; }
+        public ApiException(string code, int status, string reason = null) : base(code)
+        {
+            Code = code; Status = status; Reason = reason;
+        }
+        /// <summary>
+        /// Either the code or status 410 alone marks it closed.
+        /// </summary>
+        public bool IsClosed => Code == "closed" || Status == 410;
+    }
+}

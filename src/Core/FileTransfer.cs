@@ -72,7 +72,7 @@ public sealed class FileTransfer
 
     /// <summary>Dosyayı parçalar halinde gönderir; en fazla Window kadar
     /// onaylanmamış parça bekletilir.</summary>
-    public async Task SendAsync(string path, CancellationToken ct)
+    public async Task SendAsync(string path, CancellationToken ct = default)
     {
         var fi = new FileInfo(path);
         // The receiver keys its state by these first 12 hex digits of a new GUID.
@@ -82,7 +82,7 @@ public sealed class FileTransfer
         try
         {
             _out.Enqueue("fs", JsonSerializer.Serialize(new { fid, name = fi.Name, size = fi.Length }));
-            await using var fs = new System.IO.FileStream(path, System.IO.FileMode.Open,
+            using var fs = new System.IO.FileStream(path, System.IO.FileMode.Open,
                 System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite, ChunkSize, true);
             var buf = new byte[ChunkSize];
             int n = 0; long sent = 0;

@@ -189,6 +189,6 @@ public sealed class HostAgent
         Span<char> s = stackalloc char[6];
         for (int i = 0; i < s.Length; i++)
             s[i] = alphabet[System.Security.Cryptography.RandomNumberGenerator.GetInt32(alphabet.Length)];
-        return new string(s);
+        return new string(s.ToArray());
     }
 }

@@ -21,17 +21,13 @@ public sealed class Api
     public Api(string baseUrl)
     {
         BaseUrl = baseUrl.Trim();
-        // Connections are recycled after five minutes or after 60 idle seconds. The 40-second
-        // Timeout covers every request, including the host_wait long poll, and surfaces as
-        // TaskCanceledException.
-        _http = new HttpClient(new SocketsHttpHandler
+        // The 40-second Timeout covers every request, including the host_wait long poll, and
+        // surfaces as TaskCanceledException.
+        _http = new HttpClient(new HttpClientHandler
         {
-            PooledConnectionLifetime = TimeSpan.FromMinutes(5),
-            PooledConnectionIdleTimeout = TimeSpan.FromSeconds(60),
             MaxConnectionsPerServer = 8,
             AutomaticDecompression = System.Net.DecompressionMethods.GZip
                 | System.Net.DecompressionMethods.Deflate,
-            ConnectTimeout = TimeSpan.FromSeconds(10),
         })
         { Timeout = TimeSpan.FromSeconds(40) };
         _http.DefaultRequestHeaders.UserAgent.ParseAdd("CybeRio/1.0");

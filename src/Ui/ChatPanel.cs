@@ -21,7 +21,7 @@ internal sealed class ChatPanel : UserControl
 
         Panel bar = new() { Dock = DockStyle.Bottom, Height = 44, Padding = new Padding(0, 8, 0, 0) };
         _input.Dock = DockStyle.Fill; _input.Font = Theme.F(10);
-        _input.PlaceholderText = "Mesaj yazın…";
+        new ToolTip().SetToolTip(_input, "Mesaj yazın…");
         _input.KeyDown += (_, e) => { if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; DoSend(); } };
         _send.Dock = DockStyle.Right; _send.Width = 78;
         _send.Click += (_, _) => DoSend();

@@ -34,7 +34,7 @@ namespace CybeRio.Ui
         /// Fires once a second while the session is live to refresh the frame-rate, bandwidth and
         /// latency labels. OnEnded stops it.
         /// </summary>
-        readonly Timer _stats = new() { Interval = 1000 };
+        readonly System.Windows.Forms.Timer _stats = new() { Interval = 1000 };
         /// <summary>
         /// _gotFrame tells the first frame apart from later ones. _ended is set once by OnEnded and
         /// then blocks drops, further sends and the close prompt.

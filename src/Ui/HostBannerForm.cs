@@ -41,7 +41,7 @@ internal sealed class HostBannerForm : Form
         title.Margin = new Padding(0, 7, 12, 0);
         _status = Theme.Lbl("", 8.5f, FontStyle.Regular, Color.FromArgb(170, 185, 205));
         _status.Margin = new Padding(0, 9, 8, 0);
-        Button bChat = BarButton(""), bFile = BarButton(""), bStop = BarButton("", true);
+        Button bChat = BarButton("Sohbet"), bFile = BarButton("Dosya gönder"), bStop = BarButton("Durdur", true);
 
         FlowLayoutPanel flow = new() { Dock = DockStyle.Fill, WrapContents = false, BackColor = Color.Transparent };
         flow.Controls.AddRange(new Control[] { d, title, _status, bChat, bFile, bStop });

@@ -35,8 +35,8 @@ public sealed class ViewerSession : Session
 
     public static string ReasonText(string reason) => reason switch
     {
-        "host" => "Uzak bilgisayardaki kullanıcı oturumu sonlandırdı.",
-        "viewer" => "Oturumu sonlandırdınız.",
+        "host" => "Oturumu ekranını paylaşan taraf sonlandırdı.",
+        "viewer" => "Oturumu bağlanan taraf sonlandırdı.",
         "lost" => "Sunucuyla bağlantı koptu.",
         "timeout" => "Karşı taraftan yanıt gelmedi; oturum zaman aşımına uğradı.",
         _ => "Oturum sona erdi.",

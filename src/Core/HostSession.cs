@@ -14,6 +14,7 @@ namespace CybeRio.Core;
 public sealed class HostSession : Session
 {
     static readonly long[] JpegQuality = [35, 60, 85];   // hız, dengeli, kalite
+    static readonly ImageCodecInfo Jpeg = ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == ImageFormat.Jpeg.Guid);
     volatile int _quality = 1;
     volatile bool _refresh = true;
     int _queued;
@@ -45,7 +46,7 @@ public sealed class HostSession : Session
         using MemoryStream ms = new();
         using EncoderParameters ep = new(1);
         ep.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, JpegQuality[_quality]);
-        part.Save(ms, ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == ImageFormat.Jpeg.Guid), ep);
+        part.Save(ms, Jpeg, ep);
         return (new { x = r.X, y = r.Y, w = r.Width, h = r.Height, sw = cur.Width, sh = cur.Height }, ms.ToArray());
     }
 
@@ -86,10 +87,12 @@ public sealed class HostSession : Session
             case "ping": Send("pong", p); break;
             case "mm": Native.SetCursorPos(sb.X + p["x"]!.GetValue<int>(), sb.Y + p["y"]!.GetValue<int>()); break;
             case "mb":
-                // b: 0 sol, 1 sağ, 2 orta; her düğmenin bırakma bayrağı basma bayrağının iki katı.
-                uint down = new[] { Native.MOUSEEVENTF_LEFTDOWN, Native.MOUSEEVENTF_RIGHTDOWN, Native.MOUSEEVENTF_MIDDLEDOWN }[p["b"]!.GetValue<int>()];
+                // b: 0 sol, 1 sağ, 2 orta.
+                uint[] flags = p["d"]!.GetValue<bool>()
+                    ? [Native.MOUSEEVENTF_LEFTDOWN, Native.MOUSEEVENTF_RIGHTDOWN, Native.MOUSEEVENTF_MIDDLEDOWN]
+                    : [Native.MOUSEEVENTF_LEFTUP, Native.MOUSEEVENTF_RIGHTUP, Native.MOUSEEVENTF_MIDDLEUP];
                 Native.SetCursorPos(sb.X + p["x"]!.GetValue<int>(), sb.Y + p["y"]!.GetValue<int>());
-                Native.mouse_event(p["d"]!.GetValue<bool>() ? down : down * 2, 0, 0, 0, UIntPtr.Zero);
+                Native.mouse_event(flags[p["b"]!.GetValue<int>()], 0, 0, 0, UIntPtr.Zero);
                 break;
             case "mw": Native.mouse_event(Native.MOUSEEVENTF_WHEEL, 0, 0, p["d"]!.GetValue<int>(), UIntPtr.Zero); break;
             case "k": Native.keybd_event((byte)p["k"]!.GetValue<int>(), 0, p["d"]!.GetValue<bool>() ? 0 : Native.KEYEVENTF_KEYUP, UIntPtr.Zero); break;

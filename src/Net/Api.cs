@@ -5,7 +5,6 @@
  * an ApiException that carries the server's err and reason. PostRaw and ParseOk handle binary
  * replies, and ErrorText maps these exceptions to Turkish messages for the user.
  */
-using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;

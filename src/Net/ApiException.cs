@@ -3,11 +3,6 @@
  * HTTP status and an optional reason.
  */
 using System;
-using System.Net.Http;
-using System.Net.Http.Json;
-using System.Net.Sockets;
-using System.Text.Json;
-using CybeRio.Core;
 
 namespace CybeRio.Net
 {

@@ -4,7 +4,6 @@
  * the same batch. BuildBody frames a JSON part with an optional binary payload into one body.
  */
 using System.Collections.Concurrent;
-using System.Net.WebSockets;
 using System.Text.Json;
 
 namespace CybeRio.Net;

@@ -10,9 +10,9 @@ namespace CybeRio.Net
     public sealed class ApiException : Exception
     {
         public string Code { get; }
-        public string Reason { get; }
+        public string? Reason { get; }
         public int Status { get; }
-        public ApiException(string code, int status, string reason = null) : base(code)
+        public ApiException(string code, int status, string? reason = null) : base(code)
         {
             Code = code; Status = status; Reason = reason;
         }

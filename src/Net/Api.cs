@@ -11,7 +11,7 @@ using System.Text.Json.Nodes;
 
 namespace CybeRio.Net;
 
-/// <summary>Sunucu HTTP istemcisi (ASP.NET uç noktaları).</summary>
+/// <summary>Sunucu HTTP istemcisi (api.php uç noktaları).</summary>
 public sealed class Api
 {
     readonly HttpClient _http;

@@ -213,15 +213,15 @@ public sealed class FileTransfer
     {
         // Example: if report.pdf (or its .part, still being received) exists, it tries
         // report (2).pdf, then report (3).pdf and so on, and returns the first free name.
-        if (!System.IO.File.Exists(path) && !System.IO.File.Exists(path + ".part")) return path;
+        static bool Taken(string p) => System.IO.File.Exists(p) || System.IO.File.Exists(p + ".part");
+        if (!Taken(path)) return path;
         var dir = System.IO.Path.GetDirectoryName(path)!;
         var baseName = System.IO.Path.GetFileNameWithoutExtension(path);
         var ext = System.IO.Path.GetExtension(path);
         for (int i = 2; ; i++)
         {
             var candidate = System.IO.Path.Combine(dir, $"{baseName} ({i}){ext}");
-            if (!System.IO.File.Exists(candidate) && !System.IO.File.Exists(candidate + ".part"))
-                return candidate;
+            if (!Taken(candidate)) return candidate;
         }
     }
 }
